@@ -1,0 +1,30 @@
+// Stand-in for the Unity engine, written from this game's calls: the frame clock that the host advances.
+namespace UnityEngine
+{
+    public static class Time
+    {
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float realtimeSinceStartup => unscaledTime;
+        public static int frameCount { get; private set; }
+        public static float timeScale { get; set; } = 1f;
+
+        internal static void Advance(float seconds)
+        {
+            frameCount++;
+            unscaledDeltaTime = seconds;
+            unscaledTime += seconds;
+            deltaTime = seconds * timeScale;
+            time += deltaTime;
+        }
+
+        internal static void Reset()
+        {
+            time = deltaTime = unscaledTime = unscaledDeltaTime = 0f;
+            frameCount = 0;
+            timeScale = 1f;
+        }
+    }
+}
