@@ -61,7 +61,7 @@ public sealed class TamplierAmbientAudio : MonoBehaviour
             wolfSource.pitch = Random.Range(Mathf.Min(wolfPitchRange.x, wolfPitchRange.y), Mathf.Max(wolfPitchRange.x, wolfPitchRange.y));
             // PlayOneShot's argument scales the source volume, so the howl plays at roughly
             // wolfVolume² times ambience, e.g. 0.48 × 0.48 × 0.75 ≈ 0.17.
-            wolfSource.PlayOneShot(clip, wolfSource.volume);
+            wolfSource.PlayOneShot(clip, wolfVolume);
         }
 
         ScheduleNextWolf();

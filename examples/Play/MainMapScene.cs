@@ -10,8 +10,8 @@ public static class MainMapScene
 {
     public static readonly Vector3 PlayerSpawn = Vector3.zero;
     public static readonly Vector3 ScrollPosition = new Vector3(-5f, 1.55f, 0f);
-    public static readonly Vector3 RedSocketPosition = new Vector3(8f, 1.1f, 2f);
-    public static readonly Vector3 BlueSocketPosition = new Vector3(8f, 1.1f, -2f);
+    public static readonly Vector3 RedSocketPosition = new Vector3(7f, 1.1f, 1f);
+    public static readonly Vector3 BlueSocketPosition = new Vector3(7f, 1.1f, -1f);
     public static readonly Vector3 LedgePosition = new Vector3(0f, 2.2f, -7f);
     public static readonly Vector3 SpawnZoneCenter = new Vector3(-14f, 2f, -12f);
     public static readonly Vector3 GrailPosition = new Vector3(-6f, 0.9f, 10f);
@@ -101,10 +101,10 @@ public static class MainMapScene
 
     private static void BuildGemPuzzle()
     {
-        PuzzleCarryable red = Gem("Gem_Red", new Vector3(4f, 0.2f, 2f));
-        PuzzleCarryable blue = Gem("Gem_Blue", new Vector3(4f, 0.2f, -2f));
+        PuzzleCarryable red = Gem("Gem_Red", new Vector3(3f, 0.2f, 1f));
+        PuzzleCarryable blue = Gem("Gem_Blue", new Vector3(3f, 0.2f, -1f));
 
-        GameObject door = Box("Puzzle_Door", new Vector3(12f, 1.5f, 0f), new Vector3(0.4f, 3f, 3f));
+        GameObject door = Box("Puzzle_Door", new Vector3(10f, 1.5f, 0f), new Vector3(0.4f, 3f, 3f));
         PuzzleDoorMover mover = door.AddComponent<PuzzleDoorMover>();
 
         GameObject group = new GameObject("Gem_Puzzle");
