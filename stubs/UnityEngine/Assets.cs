@@ -90,25 +90,15 @@ namespace UnityEngine
         public bool HasProperty(string name) => !string.IsNullOrEmpty(name);
 
         public void SetColor(string name, Color value) => colors[name] = value;
-        public Color GetColor(string name) => colors.TryGetValue(name, out Color value) ? value : default(Color);
         public void SetFloat(string name, float value) => floats[name] = value;
-        public float GetFloat(string name) => floats.TryGetValue(name, out float value) ? value : 0f;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public sealed class MaterialPropertyBlock
     {
         private readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
 
-        public bool isEmpty => colors.Count == 0;
-
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
-        public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
-        public Color GetColor(int nameID) => colors.TryGetValue(nameID, out Color value) ? value : default(Color);
-        public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
-        public void Clear() => colors.Clear();
 
         // For Renderer.GetPropertyBlock / SetPropertyBlock, which copy blocks in and out.
         internal void CopyFrom(MaterialPropertyBlock other)

@@ -6,8 +6,7 @@ namespace UnityEngine
     public enum AudioRolloffMode
     {
         Logarithmic,
-        Linear,
-        Custom
+        Linear
     }
 
     public sealed class AudioClip : Object
@@ -45,18 +44,6 @@ namespace UnityEngine
 
             int start = offsetSamples * channels;
             Array.Copy(data, 0, this.data, start, Math.Min(data.Length, this.data.Length - start));
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null || offsetSamples < 0 || offsetSamples > samples)
-            {
-                return false;
-            }
-
-            int start = offsetSamples * channels;
-            Array.Copy(this.data, start, data, 0, Math.Min(data.Length, this.data.Length - start));
             return true;
         }
     }
@@ -99,12 +86,6 @@ namespace UnityEngine
             playing = true;
             playStarted = Time.unscaledTime;
             Host.RecordSound(clip, volume);
-        }
-
-        public void Stop()
-        {
-            playing = false;
-            oneShotsEnd = float.NegativeInfinity;
         }
 
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)

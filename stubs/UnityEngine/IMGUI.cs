@@ -15,22 +15,15 @@ namespace UnityEngine
         UpperRight,
         MiddleLeft,
         MiddleCenter,
-        MiddleRight,
-        LowerLeft,
-        LowerCenter,
-        LowerRight
+        MiddleRight
     }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum ScaleMode { StretchToFill }
 
     public class GUIContent
     {
-        public GUIContent()
-        {
-        }
-
         public GUIContent(string text) => this.text = text;
 
         public string text { get; set; } = string.Empty;
@@ -175,14 +168,10 @@ namespace UnityEngine
             set => defaultSkin = value;
         }
 
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
-
         public static void Label(Rect position, string text, GUIStyle style)
         {
             current.Add(new Entry { line = "label " + Quote(text) });
         }
-
-        public static bool Button(Rect position, string text) => Button(position, text, skin.button);
 
         public static bool Button(Rect position, string text, GUIStyle style)
         {

@@ -10,11 +10,6 @@ namespace UnityEngine
 
     public class PhysicsMaterial : Object
     {
-        public PhysicsMaterial()
-        {
-        }
-
-        public PhysicsMaterial(string name) => this.name = name;
     }
 
     public abstract class Collider : Component

@@ -1,18 +1,16 @@
 // Stand-in for the Unity engine, written from this game's calls: Camera (main, perspective viewport), Renderer, MeshRenderer, MeshFilter.
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
 {
-    public enum CameraClearFlags { Skybox, SolidColor, Depth, Nothing }
+    public enum CameraClearFlags { Skybox, SolidColor }
 
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
         public Color backgroundColor { get; set; } = Color.black;
         public float aspect => Screen.height > 0 ? (float)Screen.width / Screen.height : 1f;
@@ -52,12 +50,6 @@ namespace UnityEngine
         public Material sharedMaterial { get; set; }
         public Rendering.ShadowCastingMode shadowCastingMode { get; set; } = Rendering.ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
-
-        public Material material
-        {
-            get => sharedMaterial;
-            set => sharedMaterial = value;
-        }
 
         /// <summary>The world box of the primitive shape on this object's MeshFilter.</summary>
         public Bounds bounds

@@ -14,28 +14,8 @@ namespace UnityEngine
 
         public static float GetFloat(string key, float defaultValue = 0f) => Get(key) is float value ? value : defaultValue;
         public static int GetInt(string key, int defaultValue = 0) => Get(key) is int value ? value : defaultValue;
-        public static string GetString(string key, string defaultValue = "") => Get(key) is string value ? value : defaultValue;
         public static void SetFloat(string key, float value) => Set(key, value);
         public static void SetInt(string key, int value) => Set(key, value);
-        public static void SetString(string key, string value) => Set(key, value ?? string.Empty);
-
-        public static bool HasKey(string key)
-        {
-            EnsureLoaded();
-            return values.ContainsKey(key);
-        }
-
-        public static void DeleteKey(string key)
-        {
-            EnsureLoaded();
-            values.Remove(key);
-        }
-
-        public static void DeleteAll()
-        {
-            EnsureLoaded();
-            values.Clear();
-        }
 
         // One line a key: key, a kind letter (f, i, s) and the value, separated by tabs.
         public static void Save()
@@ -203,8 +183,7 @@ namespace UnityEngine
     public enum CursorLockMode
     {
         None,
-        Locked,
-        Confined
+        Locked
     }
 
     public static class Cursor
