@@ -18,7 +18,6 @@ namespace UnityEngine.InputSystem.Controls
         public bool isPressed => down;
         // True on the first frame the button is down.
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public bool wasReleasedThisFrame => releasedFrame == Time.frameCount;
         public float ReadValue() => down ? 1f : 0f;
 
         internal void Set(bool value, int frame)

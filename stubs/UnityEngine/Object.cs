@@ -8,10 +8,8 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum FindObjectsInactive { Exclude, Include }
-    public enum FindObjectsSortMode { None, InstanceID }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
     public enum Space { World, Self }
-    public enum HideFlags { None }
 
     public class Object
     {
@@ -25,8 +23,6 @@ namespace UnityEngine
             get => GetName();
             set => SetName(value);
         }
-
-        public HideFlags hideFlags { get; set; }
 
         internal virtual string GetName() => objectName;
         internal virtual void SetName(string value) => objectName = value ?? string.Empty;
@@ -57,8 +53,6 @@ namespace UnityEngine
         public override string ToString() => $"{name} ({GetType().Name})";
 
         public static void Destroy(Object obj) => Host.QueueDestroy(obj);
-        public static void Destroy(Object obj, float delay) => Host.QueueDestroy(obj);
-        public static void DontDestroyOnLoad(Object target) => Host.KeepOnLoad(target);
 
         public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent, null, null);
@@ -77,16 +71,12 @@ namespace UnityEngine
             return null;
         }
 
-        public static T FindFirstObjectByType<T>() where T : Object => FindAnyObjectByType<T>();
         public static T[] FindObjectsByType<T>() where T : Object => Host.FindAll<T>(false).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Host.FindAll<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive) where T : Object => Host.FindAll<T>(inactive == FindObjectsInactive.Include).ToArray();
-        public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object => FindObjectsByType<T>(inactive);
     }
 
     public class ScriptableObject : Object
     {
-        public static T CreateInstance<T>() where T : ScriptableObject, new() => new T();
     }
 
     public sealed class GameObject : Object
@@ -126,7 +116,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && !isDestroyed && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public SceneManagement.Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
         public bool CompareTag(string value) => tag == value;
 
@@ -188,19 +177,6 @@ namespace UnityEngine
             }
 
             return default;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
-        public T[] GetComponents<T>()
-        {
-            List<T> list = new List<T>();
-            Collect(this, list, false, true);
-            return list.ToArray();
         }
 
         public T GetComponentInChildren<T>(bool includeInactive = false)
@@ -326,8 +302,6 @@ namespace UnityEngine
         public bool CompareTag(string value) => owner.CompareTag(value);
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
-        public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => owner.GetComponentInParent<T>(includeInactive);
@@ -396,19 +370,5 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => Host.StartCoroutine(this, routine);
-        public void StopCoroutine(Coroutine routine) => Host.StopCoroutine(routine);
-        public void StopAllCoroutines() => Host.StopCoroutines(this);
-        public static void print(object message) => Debug.Log(message);
-    }
-
-    public static class Debug
-    {
-        public static void Log(object message) => Console.Error.WriteLine(message);
-        public static void LogWarning(object message) => Console.Error.WriteLine("warning: " + message);
-        public static void LogError(object message) => Console.Error.WriteLine("error: " + message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine("exception: " + exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration = 0f)
-        {
-        }
     }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine.SceneManagement
         public int buildIndex { get; }
         public string path => buildIndex >= 0 && buildIndex < Host.BuildList.Count ? Host.BuildList[buildIndex].Path : string.Empty;
         public string name => Path.GetFileNameWithoutExtension(path);
-        public bool IsValid() => buildIndex >= 0;
     }
 
     public static class SceneManager
