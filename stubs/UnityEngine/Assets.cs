@@ -8,21 +8,13 @@ namespace UnityEngine
 {
     public class Texture : Object
     {
-        public int width { get; internal set; }
-        public int height { get; internal set; }
     }
 
     public class Texture2D : Texture
     {
         private static Texture2D white;
 
-        public Texture2D(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-        }
-
-        public static Texture2D whiteTexture => white ?? (white = new Texture2D(1, 1));
+        public static Texture2D whiteTexture => white ?? (white = new Texture2D());
     }
 
     public sealed class Font : Object
@@ -190,7 +182,7 @@ namespace UnityEngine
                     asset = ReadWav(file, name);
                     break;
                 case ".png":
-                    asset = ReadPng(file, name);
+                    asset = new Texture2D { name = name };
                     break;
             }
 
@@ -247,20 +239,6 @@ namespace UnityEngine
             return null;
         }
 
-        // PNG: the signature, then the IHDR chunk with the width and height (big-endian).
-        private static Texture2D ReadPng(string file, string name)
-        {
-            byte[] bytes = File.ReadAllBytes(file);
-            if (bytes.Length < 24 || bytes[0] != 0x89 || Text(bytes, 1, 3) != "PNG" || Text(bytes, 12) != "IHDR")
-            {
-                return null;
-            }
-
-            return new Texture2D(BigEndian(bytes, 16), BigEndian(bytes, 20)) { name = name };
-        }
-
-        private static string Text(byte[] bytes, int at, int length = 4) => System.Text.Encoding.ASCII.GetString(bytes, at, length);
-
-        private static int BigEndian(byte[] bytes, int at) => (bytes[at] << 24) | (bytes[at + 1] << 16) | (bytes[at + 2] << 8) | bytes[at + 3];
+        private static string Text(byte[] bytes, int at) => System.Text.Encoding.ASCII.GetString(bytes, at, 4);
     }
 }

@@ -25,15 +25,17 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public sealed class HeaderAttribute : Attribute
     {
-        public HeaderAttribute(string header) => this.header = header;
-        public readonly string header;
+        public HeaderAttribute(string header)
+        {
+        }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class TooltipAttribute : Attribute
     {
-        public TooltipAttribute(string tooltip) => this.tooltip = tooltip;
-        public readonly string tooltip;
+        public TooltipAttribute(string tooltip)
+        {
+        }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -41,19 +43,15 @@ namespace UnityEngine
     {
         public RangeAttribute(float min, float max)
         {
-            this.min = min;
-            this.max = max;
         }
-
-        public readonly float min;
-        public readonly float max;
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class MinAttribute : Attribute
     {
-        public MinAttribute(float min) => this.min = min;
-        public readonly float min;
+        public MinAttribute(float min)
+        {
+        }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
@@ -61,18 +59,14 @@ namespace UnityEngine
     {
         public TextAreaAttribute(int minLines, int maxLines)
         {
-            this.minLines = minLines;
-            this.maxLines = maxLines;
         }
-
-        public readonly int minLines;
-        public readonly int maxLines;
     }
 
     [AttributeUsage(AttributeTargets.Method)]
     public sealed class ContextMenu : Attribute
     {
-        public ContextMenu(string itemName) => menuItem = itemName;
-        public readonly string menuItem;
+        public ContextMenu(string itemName)
+        {
+        }
     }
 }

@@ -11,8 +11,6 @@ namespace UnityEngine
     public enum TextAnchor
     {
         UpperLeft,
-        UpperCenter,
-        UpperRight,
         MiddleLeft,
         MiddleCenter,
         MiddleRight

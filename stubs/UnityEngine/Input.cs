@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None, Space, E, F, G, Q, Mouse0 }
+    public enum KeyCode { Space, E, F, Q, Mouse0 }
 }
 
 namespace UnityEngine.InputSystem.Controls
@@ -18,7 +18,6 @@ namespace UnityEngine.InputSystem.Controls
         public bool isPressed => down;
         // True on the first frame the button is down.
         public bool wasPressedThisFrame => pressedFrame == Time.frameCount;
-        public float ReadValue() => down ? 1f : 0f;
 
         internal void Set(bool value, int frame)
         {

@@ -197,11 +197,7 @@ namespace UnityEngine
 
         public static Quaternion identity => new Quaternion(0f, 0f, 0f, 1f);
 
-        public Vector3 eulerAngles
-        {
-            get => ToEuler(this);
-            set => this = Euler(value);
-        }
+        public Vector3 eulerAngles => ToEuler(this);
 
         public static float Dot(Quaternion a, Quaternion b) => a.x * b.x + a.y * b.y + a.z * b.z + a.w * b.w;
 
@@ -266,8 +262,6 @@ namespace UnityEngine
             Vector3 cross = Vector3.Cross(from, to);
             return Normalize(new Quaternion(cross.x, cross.y, cross.z, 1f + dot));
         }
-
-        public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
 
         public static Quaternion LookRotation(Vector3 forward, Vector3 upwards)
         {
@@ -471,40 +465,10 @@ namespace UnityEngine
 
         public static Rect MinMaxRect(float xmin, float ymin, float xmax, float ymax) => new Rect(xmin, ymin, xmax - xmin, ymax - ymin);
 
-        // Setting a minimum edge keeps the opposite edge in place; setting a maximum edge keeps x/y.
-        public float xMin
-        {
-            get => x;
-            set
-            {
-                float oldMax = xMax;
-                x = value;
-                width = oldMax - x;
-            }
-        }
-
-        public float yMin
-        {
-            get => y;
-            set
-            {
-                float oldMax = yMax;
-                y = value;
-                height = oldMax - y;
-            }
-        }
-
-        public float xMax
-        {
-            get => x + width;
-            set => width = value - x;
-        }
-
-        public float yMax
-        {
-            get => y + height;
-            set => height = value - y;
-        }
+        public float xMin => x;
+        public float yMin => y;
+        public float xMax => x + width;
+        public float yMax => y + height;
 
         public bool Equals(Rect other) => x.Equals(other.x) && y.Equals(other.y) && width.Equals(other.width) && height.Equals(other.height);
         public override bool Equals(object other) => other is Rect r && Equals(r);
@@ -524,23 +488,9 @@ namespace UnityEngine
             extents = size * 0.5f;
         }
 
-        public Vector3 size
-        {
-            get => extents * 2f;
-            set => extents = value * 0.5f;
-        }
-
-        public Vector3 min
-        {
-            get => center - extents;
-            set => SetMinMax(value, max);
-        }
-
-        public Vector3 max
-        {
-            get => center + extents;
-            set => SetMinMax(min, value);
-        }
+        public Vector3 size => extents * 2f;
+        public Vector3 min => center - extents;
+        public Vector3 max => center + extents;
 
         public void SetMinMax(Vector3 newMin, Vector3 newMax)
         {

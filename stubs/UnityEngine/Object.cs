@@ -8,7 +8,7 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum FindObjectsInactive { Exclude, Include }
-    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
+    public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube }
     public enum Space { World, Self }
 
     public class Object
@@ -54,10 +54,8 @@ namespace UnityEngine
 
         public static void Destroy(Object obj) => Host.QueueDestroy(obj);
 
-        public static T Instantiate<T>(T original) where T : Object => Cloner.Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Cloner.Clone(original, parent, null, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Cloner.Clone(original, null, position, rotation);
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object => Cloner.Clone(original, parent, position, rotation);
 
         public static T FindAnyObjectByType<T>() where T : Object => FindAnyObjectByType<T>(FindObjectsInactive.Exclude);
 
@@ -299,7 +297,6 @@ namespace UnityEngine
             }
         }
 
-        public bool CompareTag(string value) => owner.CompareTag(value);
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
         public T GetComponentInChildren<T>(bool includeInactive = false) => owner.GetComponentInChildren<T>(includeInactive);
@@ -353,12 +350,6 @@ namespace UnityEngine
 
     public class YieldInstruction
     {
-    }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
     public sealed class WaitForSecondsRealtime : YieldInstruction

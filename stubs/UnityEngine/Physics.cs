@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
+    public enum ForceMode { VelocityChange }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
@@ -77,17 +77,14 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
-        /// <summary>The local axis of the height: 0 X, 1 Y, 2 Z.</summary>
-        public int direction { get; set; } = 1;
 
         internal override Bounds GetBounds()
         {
-            Vector3 axis = direction == 0 ? Vector3.right : direction == 2 ? Vector3.forward : Vector3.up;
             Vector3 scale = transform.lossyScale;
             float r = radius * MaxAbs(scale);
-            float half = Mathf.Max(0f, height * Mathf.Abs(scale[Mathf.Clamp(direction, 0, 2)]) * 0.5f - r);
+            float half = Mathf.Max(0f, height * Mathf.Abs(scale.y) * 0.5f - r);
             Vector3 c = transform.TransformPoint(center);
-            Vector3 offset = transform.TransformDirection(axis).normalized * half;
+            Vector3 offset = transform.TransformDirection(Vector3.up).normalized * half;
             Bounds box = new Bounds(c + offset, Vector3.one * (2f * r));
             box.Encapsulate(new Bounds(c - offset, Vector3.one * (2f * r)));
             return box;
@@ -98,33 +95,15 @@ namespace UnityEngine
     {
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
-        public float mass { get; set; } = 1f;
         public Vector3 linearVelocity { get; set; }
         public Vector3 angularVelocity { get; set; }
 
         // Only the velocity changes; nothing moves the body. Kinematic bodies take no forces, as in the engine.
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        public void AddForce(Vector3 force, ForceMode mode)
         {
-            if (isKinematic)
+            if (!isKinematic)
             {
-                return;
-            }
-
-            float m = mass > 0f ? mass : 1f;
-            switch (mode)
-            {
-                case ForceMode.Force:
-                    linearVelocity += force / m * Time.deltaTime;
-                    break;
-                case ForceMode.Acceleration:
-                    linearVelocity += force * Time.deltaTime;
-                    break;
-                case ForceMode.Impulse:
-                    linearVelocity += force / m;
-                    break;
-                default:
-                    linearVelocity += force;
-                    break;
+                linearVelocity += force;
             }
         }
     }

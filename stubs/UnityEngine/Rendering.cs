@@ -89,10 +89,6 @@ namespace UnityEngine
                 case PrimitiveType.Capsule:
                 case PrimitiveType.Cylinder:
                     return new Vector3(1f, 2f, 1f);
-                case PrimitiveType.Plane:
-                    return new Vector3(10f, 0f, 10f);
-                case PrimitiveType.Quad:
-                    return new Vector3(1f, 1f, 0f);
                 default:
                     return Vector3.one;
             }

@@ -201,7 +201,6 @@ namespace UnityEngine.UI
         public Color highlightedColor { get; set; }
         public Color pressedColor { get; set; }
         public Color selectedColor { get; set; }
-        public Color disabledColor { get; set; }
         public float colorMultiplier { get; set; }
         public float fadeDuration { get; set; }
 
@@ -211,7 +210,6 @@ namespace UnityEngine.UI
             highlightedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
             pressedColor = new Color(0.78f, 0.78f, 0.78f, 1f),
             selectedColor = new Color(0.96f, 0.96f, 0.96f, 1f),
-            disabledColor = new Color(0.78f, 0.78f, 0.78f, 0.5f),
             colorMultiplier = 1f,
             fadeDuration = 0.1f
         };
