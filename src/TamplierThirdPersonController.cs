@@ -18,7 +18,7 @@ public sealed class TamplierThirdPersonController : MonoBehaviour
     public PlayerActionAudio actionAudio;
 
     [Header("Look")]
-    // Degrees per pixel of mouse delta; TamplierPauseMenu writes its saved setting here.
+    [Tooltip("Degrees per pixel of mouse delta; TamplierPauseMenu writes its saved setting here.")]
     [Range(0.01f, 1f)] public float mouseSensitivity = 0.085f;
     [Range(0f, 89f)] public float maxLookUp = 85f;
     [Range(0f, 89f)] public float maxLookDown = 85f;
@@ -38,7 +38,7 @@ public sealed class TamplierThirdPersonController : MonoBehaviour
     [Min(0f)] public float gravity = 22f;
 
     [Header("Ground")]
-    // Also used for walls and ceilings; a mask of zero (Nothing) means the default raycast layers.
+    [Tooltip("Also used for walls and ceilings; a mask of zero (Nothing) means the default raycast layers.")]
     public LayerMask groundMask = ~0;
     [Min(0.01f)] public float groundCheckDistance = 0.08f;
     [Min(0f)] public float groundSnapDistance = 0.3f;
@@ -62,7 +62,6 @@ public sealed class TamplierThirdPersonController : MonoBehaviour
     private float yaw;
     private float pitch;
     private float standingCameraHeight;
-    private Transform trackedCamera;
     private Vector3 planarVelocity;
     private float verticalVelocity;
     private Vector3 groundNormal = Vector3.up;
@@ -106,6 +105,15 @@ public sealed class TamplierThirdPersonController : MonoBehaviour
     {
         EnsureCollider();
         ResolveReferences();
+        if (cameraTransform != null)
+        {
+            // The scene places the camera before Awake, so its standing height and pitch are read once.
+            standingCameraHeight = cameraTransform.localPosition.y;
+            float startPitch = cameraTransform.localEulerAngles.x;
+            // Euler angles come back as 0..360; a camera tilted up must read as negative pitch.
+            pitch = startPitch > 180f ? startPitch - 360f : startPitch;
+        }
+
         // Only yaw lives on the body; pitch belongs to the camera, so any tilt on the root is dropped.
         yaw = transform.eulerAngles.y;
         transform.rotation = Quaternion.Euler(0f, yaw, 0f);
@@ -365,13 +373,6 @@ public sealed class TamplierThirdPersonController : MonoBehaviour
 
     private void UpdateHang()
     {
-        // A ledge destroyed under the hands drops the player rather than leaving them in the air.
-        if (grabbedLedge == null)
-        {
-            ReleaseLedge();
-            return;
-        }
-
         // Re-read each frame so a ledge on a moving object carries the player along.
         transform.position = grabbedLedge.HangPosition;
         if (climbPressed)
@@ -505,17 +506,6 @@ public sealed class TamplierThirdPersonController : MonoBehaviour
             Camera childCamera = GetComponentInChildren<Camera>();
             if (childCamera != null)
                 cameraTransform = childCamera.transform;
-        }
-
-        // The standing height and pitch are read from whichever camera is current, once, so a
-        // camera found or assigned later is not dropped to the feet.
-        if (cameraTransform != null && cameraTransform != trackedCamera)
-        {
-            trackedCamera = cameraTransform;
-            standingCameraHeight = cameraTransform.localPosition.y;
-            float startPitch = cameraTransform.localEulerAngles.x;
-            // Euler angles come back as 0..360; a camera tilted up must read as negative pitch.
-            pitch = startPitch > 180f ? startPitch - 360f : startPitch;
         }
 
         if (lootInventory == null)
