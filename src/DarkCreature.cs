@@ -78,6 +78,7 @@ public sealed class DarkCreature : MonoBehaviour
     private int remainingHits;
     private float nextAttackTime;
     private Collider ownCollider;
+    private Material placeholderMaterial;
     private bool isDead;
     private static AudioClip generatedAttackClip;
     private readonly RaycastHit[] groundHits = new RaycastHit[16];
@@ -95,6 +96,14 @@ public sealed class DarkCreature : MonoBehaviour
         EnsureCollider();
         EnsurePlaceholderVisual();
         EnsureAudioSource();
+    }
+
+    private void OnDestroy()
+    {
+        if (placeholderMaterial != null)
+        {
+            Destroy(placeholderMaterial);
+        }
     }
 
     private void Update()
@@ -383,7 +392,7 @@ public sealed class DarkCreature : MonoBehaviour
         var renderer = visual.GetComponent<Renderer>();
         if (renderer != null)
         {
-            renderer.sharedMaterial = CreateRuntimeMaterial(placeholderColor);
+            renderer.sharedMaterial = placeholderMaterial = CreateRuntimeMaterial(placeholderColor);
         }
     }
 

@@ -30,6 +30,7 @@ public sealed class DarkCreatureProjectile : MonoBehaviour
     private PlayerHealth targetHealth;
     private float destroyTime;
     private bool launched;
+    private Material runtimeMaterial;
     private static AudioClip generatedImpactClip;
 
     private void Awake()
@@ -38,6 +39,14 @@ public sealed class DarkCreatureProjectile : MonoBehaviour
         EnsureAudioSource();
         // The lifetime runs even before Launch, so an unlaunched projectile still removes itself.
         destroyTime = Time.time + lifeTime;
+    }
+
+    private void OnDestroy()
+    {
+        if (runtimeMaterial != null)
+        {
+            Destroy(runtimeMaterial);
+        }
     }
 
     private void Update()
@@ -157,8 +166,14 @@ public sealed class DarkCreatureProjectile : MonoBehaviour
     private void ApplyVisualColor()
     {
         var renderers = GetComponentsInChildren<Renderer>(true);
-        // A new material is made on every call, including once in Awake and again in Configure.
-        var material = CreateRuntimeMaterial(visualColor);
+        // A new material is made on every call, including once in Awake and again in Configure, so
+        // the one it replaces is destroyed.
+        if (runtimeMaterial != null)
+        {
+            Destroy(runtimeMaterial);
+        }
+
+        var material = runtimeMaterial = CreateRuntimeMaterial(visualColor);
         for (var i = 0; i < renderers.Length; i++)
         {
             if (renderers[i] != null)

@@ -32,6 +32,8 @@ public sealed class LootOrb : MonoBehaviour
     private Vector3 startPosition;
     private float despawnTime;
     private float phase;
+    private bool collected;
+    private Material runtimeMaterial;
 
     private void Awake()
     {
@@ -64,6 +66,14 @@ public sealed class LootOrb : MonoBehaviour
 
         ResolvePlayerInventory();
         UpdateMotion(Time.deltaTime);
+    }
+
+    private void OnDestroy()
+    {
+        if (runtimeMaterial != null)
+        {
+            Destroy(runtimeMaterial);
+        }
     }
 
     private void OnTriggerEnter(Collider other)
@@ -138,8 +148,14 @@ public sealed class LootOrb : MonoBehaviour
 
     private void Pickup(PlayerLootInventory inventory)
     {
-        // The orb is destroyed right after applying loot. Destroy is deferred, so a second pickup
-        // in the same frame could apply the loot twice.
+        // Destroy is deferred, so the trigger and the range check can both reach here in one
+        // frame; the flag lets only the first apply the loot.
+        if (collected)
+        {
+            return;
+        }
+
+        collected = true;
         inventory.ApplyLoot(type);
         Destroy(gameObject);
     }
@@ -169,14 +185,20 @@ public sealed class LootOrb : MonoBehaviour
 
         if (visualRenderer != null)
         {
-            visualRenderer.sharedMaterial = CreateRuntimeMaterial(GetColor(type));
+            visualRenderer.sharedMaterial = runtimeMaterial = CreateRuntimeMaterial(GetColor(type));
         }
     }
 
     private void RefreshVisualColor()
     {
         Renderer[] renderers = GetComponentsInChildren<Renderer>(true);
-        Color color = GetColor(type);
+        // One material serves every renderer, and the one it replaces is destroyed.
+        if (runtimeMaterial != null)
+        {
+            Destroy(runtimeMaterial);
+        }
+
+        runtimeMaterial = CreateRuntimeMaterial(GetColor(type));
 
         for (int index = 0; index < renderers.Length; index++)
         {
@@ -184,9 +206,7 @@ public sealed class LootOrb : MonoBehaviour
 
             if (visualRenderer != null)
             {
-                // A new material is created for every renderer on every refresh, and none of them
-                // are destroyed here.
-                visualRenderer.sharedMaterial = CreateRuntimeMaterial(color);
+                visualRenderer.sharedMaterial = runtimeMaterial;
             }
         }
     }

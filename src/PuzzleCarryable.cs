@@ -40,6 +40,9 @@ public sealed class PuzzleCarryable : MonoBehaviour
     private void Awake()
     {
         body = GetComponent<Rigidbody>();
+        // The body's own state until a pickup saves it, for an item that reaches a socket uncarried.
+        wasKinematic = body != null && body.isKinematic;
+        usedGravity = body != null && body.useGravity;
         // Includes inactive children so every collider is disabled while carried and restored
         // afterwards.
         colliders = GetComponentsInChildren<Collider>(true);
@@ -54,6 +57,7 @@ public sealed class PuzzleCarryable : MonoBehaviour
             return false;
         }
 
+        bool fromSocket = IsPlaced;
         // Leaving the socket first keeps the socket and this object agreeing on CurrentSocket.
         CurrentSocket?.Remove(this);
         CurrentSocket = null;
@@ -63,7 +67,7 @@ public sealed class PuzzleCarryable : MonoBehaviour
         // this carry, not the one from Awake.
         originalParent = transform.parent;
 
-        ConfigurePhysicsForCarry();
+        ConfigurePhysicsForCarry(fromSocket);
         transform.SetParent(holdPoint, false);
         transform.localPosition = heldLocalPosition;
         transform.localRotation = Quaternion.Euler(heldLocalEulerAngles);
@@ -105,14 +109,19 @@ public sealed class PuzzleCarryable : MonoBehaviour
         ConfigurePhysicsForPlaced(lockInPlace);
     }
 
-    private void ConfigurePhysicsForCarry()
+    private void ConfigurePhysicsForCarry(bool fromSocket)
     {
         if (body != null)
         {
             // Saved before being forced kinematic so RestorePhysics can put the body back as it
-            // was after a drop.
-            wasKinematic = body.isKinematic;
-            usedGravity = body.useGravity;
+            // was after a drop. Out of a socket the body holds the socket's state, so the one
+            // saved when it was picked up before placing is kept.
+            if (!fromSocket)
+            {
+                wasKinematic = body.isKinematic;
+                usedGravity = body.useGravity;
+            }
+
             // Velocities are only cleared while non-kinematic, then the body is made kinematic so
             // it follows the hold point.
             body.isKinematic = false;

@@ -31,8 +31,10 @@ public sealed class SimpleCreatureVisualAnimator : MonoBehaviour
 
         if (visualRoot == null)
         {
+            // Never the creature itself: resetting its local position each frame would pin it in
+            // place, so a renderer on the root or none leaves nothing to animate.
             Renderer childRenderer = GetComponentInChildren<Renderer>(true);
-            visualRoot = childRenderer != null ? childRenderer.transform : transform;
+            visualRoot = childRenderer != null && childRenderer.transform != transform ? childRenderer.transform : null;
         }
 
         startLocalPosition = visualRoot != null ? visualRoot.localPosition : Vector3.zero;

@@ -59,9 +59,9 @@ public sealed class TamplierAmbientAudio : MonoBehaviour
         if (clip != null && wolfSource != null)
         {
             wolfSource.pitch = Random.Range(Mathf.Min(wolfPitchRange.x, wolfPitchRange.y), Mathf.Max(wolfPitchRange.x, wolfPitchRange.y));
-            // PlayOneShot's argument scales the source volume, so the howl plays at roughly
-            // wolfVolume² times ambience, e.g. 0.48 × 0.48 × 0.75 ≈ 0.17.
-            wolfSource.PlayOneShot(clip, wolfVolume);
+            // PlayOneShot's argument scales the source volume, which already holds wolfVolume times
+            // ambience, so the howl plays at that, e.g. 0.48 × 0.75 = 0.36.
+            wolfSource.PlayOneShot(clip);
         }
 
         ScheduleNextWolf();

@@ -66,8 +66,11 @@ public sealed class TamplierScreenEffects : MonoBehaviour
     private void Update()
     {
         // This runs every frame, so while no PlayerHealth or PlayerCurse exists the scene search
-        // repeats each frame.
+        // repeats each frame. A health found here, after OnEnable, is subscribed to at once.
+        PlayerHealth subscribedHealth = playerHealth;
         ResolveReferences();
+        if (playerHealth != subscribedHealth)
+            Subscribe();
 
         // The curse check comes before the time check, so while the curse is below the threshold
         // the due time can pass and a hallucination starts on the first frame the threshold is

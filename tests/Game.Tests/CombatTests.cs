@@ -111,10 +111,27 @@ public class CombatTests : GameTest
         creature.rotationSharpness = 0f;
         creature.projectileForwardOffset = 1f;
 
-        Host.Wait(1f);
+        Host.Wait(0.3f);
+        Material material = Find<DarkCreatureProjectile>().GetComponentInChildren<Renderer>().sharedMaterial;
+        Host.Wait(0.7f);
 
         Assert.Equal(95, Find<PlayerHealth>().CurrentHealth);
         Assert.Equal(1, SoundsNamed("Dark_Projectile_Impact"));
+        Assert.True(material == null, "the projectile's material goes with it");
+    }
+
+    [Fact]
+    public void Creature_WithItsRendererOnTheRootStillWalksUp()
+    {
+        LoadMap();
+        GameObject creature = GameObject.CreatePrimitive(PrimitiveType.Capsule);
+        creature.transform.position = new Vector3(8f, 0f, -8f);
+        creature.AddComponent<DarkCreature>();
+        creature.AddComponent<SimpleCreatureVisualAnimator>();
+
+        Host.Wait(1f);
+
+        Assert.True(creature.transform.position.x < 7f);
     }
 
     [Fact]
@@ -196,6 +213,11 @@ public class CombatTests : GameTest
         Assert.Equal(1.002f, loot.JumpMultiplier, 5);
         Assert.Equal(1, loot.BeamCharges);
         Assert.Equal(87, health.CurrentHealth);
+
+        // Touching the player, the trigger and the range check both reach it in one frame.
+        LootOrb.Spawn(LootOrbType.BeamCharge, Player.position + Vector3.up);
+        Host.Step();
+        Assert.Equal(2, loot.BeamCharges);
     }
 
     [Fact]

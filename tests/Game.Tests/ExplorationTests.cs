@@ -166,6 +166,13 @@ public class ExplorationTests : GameTest
         HoldFor("w", 2f);
         Host.Press("f");
         Assert.True(red.IsPlaced);
+        // Taken back out of its locking socket and dropped, it falls again.
+        red.canBePickedUpWhenPlaced = true;
+        Host.Press("f");
+        Host.Press("q");
+        Assert.Equal((false, true), (red.GetComponent<Rigidbody>().isKinematic, red.GetComponent<Rigidbody>().useGravity));
+        Host.Step();
+        Assert.True(red.IsPlaced, "dropped inside the socket, it snaps back in");
 
         Player.position = new Vector3(1.8f, 0f, -1f);
         Host.Press("f");

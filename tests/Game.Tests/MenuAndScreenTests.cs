@@ -104,6 +104,20 @@ public class MenuAndScreenTests : GameTest
     }
 
     [Fact]
+    public void DamageFlash_FollowsAPlayerHealthThatComesLater()
+    {
+        LoadMap();
+        Object.Destroy(Find<PlayerHealth>());
+        Host.Step();
+        PlayerHealth late = Player.gameObject.AddComponent<PlayerHealth>();
+        Host.Step();
+        late.Damage(10);
+        Host.Step();
+
+        Assert.True(Drew("rgba(0.86,0.00,0.00"));
+    }
+
+    [Fact]
     public void Death_DiesOnceAndLoadsOnce_EvenWhenPausedDuringTheDelay()
     {
         LoadMap();
@@ -219,8 +233,8 @@ public class MenuAndScreenTests : GameTest
 
         Assert.Equal(0, SoundsNamed("Wolf"));
         Host.Wait(126f);
-        // The howl is scaled by the saved ambience volume once, not twice.
-        Assert.Equal(0.48f * 0.48f * 0.4f, Host.Sounds.First(s => s.Clip.Contains("Wolf")).Volume, 3);
+        // The howl is scaled by its own and the saved ambience volume once each, not twice.
+        Assert.Equal(0.48f * 0.4f, Host.Sounds.First(s => s.Clip.Contains("Wolf")).Volume, 3);
     }
 
     [Fact]
