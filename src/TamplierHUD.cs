@@ -221,10 +221,10 @@ public sealed class TamplierHUD : MonoBehaviour
         // Both fractions are relative to startingMaxHealth, so lost max health shows as the grey
         // background. Example: start 100, max 80, current 50 gives a dark band to 80% and a red
         // fill to 50%. Max(1, ...) avoids dividing by zero.
-        float maxHealthFraction = Mathf.Clamp01((float)playerHealth.MaxHealth / (float)Mathf.Max(1, playerHealth.startingMaxHealth));
+        float maxHealthFraction = Mathf.Clamp01((float)playerHealth.MaxHealth / Mathf.Max(1, playerHealth.startingMaxHealth));
         // Current health is clamped to 1 even if it exceeds the starting maximum.
         float currentHealthFraction = (playerHealth.startingMaxHealth > 0)
-            ? Mathf.Clamp01((float)playerHealth.CurrentHealth / (float)playerHealth.startingMaxHealth)
+            ? Mathf.Clamp01((float)playerHealth.CurrentHealth / playerHealth.startingMaxHealth)
             : 0f;
         DrawRect(new Rect(rect.x, rect.y, rect.width * maxHealthFraction, rect.height), new Color(0.28f, 0.07f, 0.06f, 1f));
         DrawRect(new Rect(rect.x, rect.y, rect.width * currentHealthFraction, rect.height), healthFillColor);
@@ -281,8 +281,8 @@ public sealed class TamplierHUD : MonoBehaviour
         Vector2 promptSize = promptStyle.CalcSize(new GUIContent(prompt));
         // The box is centred on the measured text with 18 px padding on each side.
         Rect rect = new Rect(
-            ((float)Screen.width - promptSize.x) * 0.5f - 18f,
-            (float)Screen.height - 120f,
+            (Screen.width - promptSize.x) * 0.5f - 18f,
+            Screen.height - 120f,
             promptSize.x + 36f,
             38f);
         DrawRect(rect, new Color(0f, 0f, 0f, 0.72f));
@@ -293,9 +293,9 @@ public sealed class TamplierHUD : MonoBehaviour
     {
         // Keeps 40 px margins on narrow screens; the offer panel is 50 px taller than the result
         // panel to leave room for two buttons.
-        float panelWidth = Mathf.Min(720f, (float)Screen.width - 80f);
+        float panelWidth = Mathf.Min(720f, Screen.width - 80f);
         float panelHeight = showingDealResult ? 210f : 260f;
-        Rect rect = new Rect(((float)Screen.width - panelWidth) * 0.5f, (float)Screen.height - panelHeight - 44f, panelWidth, panelHeight);
+        Rect rect = new Rect((Screen.width - panelWidth) * 0.5f, Screen.height - panelHeight - 44f, panelWidth, panelHeight);
 
         DrawRect(rect, panelColor);
         DrawRect(new Rect(rect.x, rect.y, rect.width, 2f), lineColor);
@@ -334,7 +334,7 @@ public sealed class TamplierHUD : MonoBehaviour
         // scroll overflows the edges.
         float width = Mathf.Min(780f, Mathf.Max(260f, Screen.width - 48f));
         float height = Mathf.Min(560f, Mathf.Max(300f, Screen.height - 70f));
-        Rect rect = new Rect(((float)Screen.width - width) * 0.5f, ((float)Screen.height - height) * 0.5f, width, height);
+        Rect rect = new Rect((Screen.width - width) * 0.5f, (Screen.height - height) * 0.5f, width, height);
 
         if (scrollBackgroundTexture != null)
         {

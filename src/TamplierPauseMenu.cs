@@ -87,7 +87,7 @@ public sealed class TamplierPauseMenu : MonoBehaviour
 
         float width = Mathf.Min(560f, Screen.width - 48f);
         float height = 470f;
-        Rect rect = new Rect(((float)Screen.width - width) * 0.5f, ((float)Screen.height - height) * 0.5f, width, height);
+        Rect rect = new Rect((Screen.width - width) * 0.5f, (Screen.height - height) * 0.5f, width, height);
         DrawRect(rect, panelColor);
         DrawRect(new Rect(rect.x, rect.y, rect.width, 2f), lineColor);
 
