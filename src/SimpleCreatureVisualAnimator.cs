@@ -55,7 +55,7 @@ public sealed class SimpleCreatureVisualAnimator : MonoBehaviour
         delta.y = 0f;
         // Horizontal speed is normalised against a fixed 3 units per second and clamped to 0..1.
         // At 1.5 units per second this gives 0.5, so the bob and lean run at half strength.
-        float speed = Mathf.Clamp01(delta.magnitude / Mathf.Max(Time.deltaTime, 0.0001f) / Mathf.Max(3f, 0.01f));
+        float speed = Mathf.Clamp01(delta.magnitude / Mathf.Max(Time.deltaTime, 0.0001f) / 3f);
         float bob = Mathf.Sin((Time.time + phase) * bobSpeed) * bobHeight * speed;
         visualRoot.localPosition = startLocalPosition + Vector3.up * bob;
 
