@@ -272,26 +272,18 @@ public sealed class PlayerPickupInteractor : MonoBehaviour
             return false;
         }
 
-        bool wasPressed;
         switch (key)
         {
             case KeyCode.F:
-                wasPressed = UnityEngine.InputSystem.Keyboard.current.fKey.wasPressedThisFrame;
-                break;
+                return UnityEngine.InputSystem.Keyboard.current.fKey.wasPressedThisFrame;
             case KeyCode.E:
-                wasPressed = UnityEngine.InputSystem.Keyboard.current.eKey.wasPressedThisFrame;
-                break;
+                return UnityEngine.InputSystem.Keyboard.current.eKey.wasPressedThisFrame;
             case KeyCode.Q:
-                wasPressed = UnityEngine.InputSystem.Keyboard.current.qKey.wasPressedThisFrame;
-                break;
+                return UnityEngine.InputSystem.Keyboard.current.qKey.wasPressedThisFrame;
             case KeyCode.Space:
-                wasPressed = UnityEngine.InputSystem.Keyboard.current.spaceKey.wasPressedThisFrame;
-                break;
+                return UnityEngine.InputSystem.Keyboard.current.spaceKey.wasPressedThisFrame;
             default:
-                wasPressed = false;
-                break;
+                return false;
         }
-
-        return wasPressed;
     }
 }
