@@ -173,12 +173,12 @@ public sealed class DarkCreatureProjectile : MonoBehaviour
             Destroy(runtimeMaterial);
         }
 
-        var material = runtimeMaterial = CreateRuntimeMaterial(visualColor);
+        runtimeMaterial = CreateRuntimeMaterial(visualColor);
         for (var i = 0; i < renderers.Length; i++)
         {
             if (renderers[i] != null)
             {
-                renderers[i].sharedMaterial = material;
+                renderers[i].sharedMaterial = runtimeMaterial;
             }
         }
     }
