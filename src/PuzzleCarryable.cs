@@ -88,7 +88,7 @@ public sealed class PuzzleCarryable : MonoBehaviour
 
         if (body != null)
         {
-            // Default example: forward (0,0,2) gives a velocity change of (0,0.75,0)+... i.e. 0.75
+            // Default example: forward (0,0,2) gives a velocity change of (0,0.15,0.75), i.e. 0.75
             // forward plus 0.15 up, independent of mass.
             Vector3 impulse = forward.normalized * dropForwardImpulse + Vector3.up * dropUpImpulse;
             body.AddForce(impulse, ForceMode.VelocityChange);
